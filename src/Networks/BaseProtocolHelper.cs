@@ -1,0 +1,107 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using EVVOLOR.Base.Core;
+using EVVOLOR.Networks.Commands;
+
+namespace EVVOLOR.Networks
+{
+    public class ProtocolErrorEventArgs : EventArgs
+    {
+        public ProtocolErrorEventArgs(Exception exception, string destinationIP)
+        {
+            Exception = exception;
+            DestinationIP = destinationIP;
+        }
+
+        public Exception Exception { get; }
+
+        public string DestinationIP { get; }
+    }
+
+    public abstract class BaseProtocolHelper
+    {
+        public event EventHandler<ProtocolErrorEventArgs> Error;
+
+        protected CancellationTokenSource CancellationToken { get; set; }
+
+        protected virtual void OnError(ProtocolErrorEventArgs e)
+        {
+            Error?.Invoke(this, e);
+        }
+
+        protected byte[] ToByteArray(SymmetricKey sessionKey, NetworkCommand networkCommand)
+        {
+            var bytes = ToByteArray(networkCommand);
+            if (sessionKey != null)
+            {
+                bytes = CryptoHelper.EncryptWithSymmetricKey(sessionKey, bytes);
+            }                
+            return bytes;
+        }
+
+        protected byte[] ToByteArray(NetworkCommand networkCommand)
+        {
+            using (var stream = new MemoryStream())
+            {
+                var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                formatter.Serialize(stream, networkCommand);
+                return stream.ToArray();
+            }
+        }
+
+        protected NetworkCommand FromByteArray(EVVOLORContext context, byte[] arrBytes, string sourceIP)
+        {
+            var connection = context?.Masters.FirstOrDefault(f => f.IPAddress.ToString() == sourceIP);
+            if (connection != null)
+            {
+                if (connection.SessionKey != null)
+                {
+                    arrBytes = CryptoHelper.DecryptWithSymmetricKey(connection.SessionKey, arrBytes);
+                }
+            }
+            else
+            {
+                var slave = context.Slaves.FirstOrDefault(f => f.IPAddress.ToString() == sourceIP);
+                if (slave?.SessionKey != null)
+                {
+                    arrBytes = CryptoHelper.DecryptWithSymmetricKey(slave.SessionKey, arrBytes);
+                }
+            }
+            return FromByteArray(arrBytes);
+        }
+
+        protected NetworkCommand FromByteArray(byte[] arrBytes)
+        {
+            try
+            {
+                using (var memStream = new MemoryStream())
+                {
+                    var binForm = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                    memStream.Write(arrBytes, 0, arrBytes?.Length ?? 0);
+                    memStream.Seek(0, SeekOrigin.Begin);
+                    var networkProtocol = (NetworkCommand)binForm.Deserialize(memStream);
+                    return networkProtocol;
+                }
+            }
+            catch (System.Runtime.Serialization.SerializationException serializationError)
+            {
+                if (serializationError.Source == "mscorlib")
+                {
+                    if (serializationError.StackTrace?.Contains("GetAssembly") == true)
+                    {
+                        throw new DifferenceDllException(serializationError);
+                    }
+                }
+                return null;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }       
+    }
+}
