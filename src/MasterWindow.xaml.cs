@@ -192,7 +192,7 @@ namespace EVVOLOR
             {
                 if (port > 65535)
                 {
-                    new ErrorMessageWindow(this, "", String.Format(Resources.Error_MaxPort, 65535.ToString()), 350, false).ShowDialog();
+                    new ErrorMessageWindow(this, "", String.Format(Properties.Resources.Error_MaxPort, 65535.ToString()), 350, false).ShowDialog();
                     return;
                 }
 
@@ -379,7 +379,7 @@ namespace EVVOLOR
                 DisableEnabledWindows(true);
 
                 if (string.Join("", Context.Slaves.Select(r => r.IPAndPort)) == beforeSlave)
-                    new ErrorMessageWindow(this, Resources.Error_SlaveNotFound, null, null, true).ShowDialog();
+                    new ErrorMessageWindow(this, Properties.Resources.Error_SlaveNotFound, null, null, true).ShowDialog();
             };
 
             TimeoutSearch.Interval = 5000;
@@ -406,12 +406,12 @@ namespace EVVOLOR
                 && ((ConnectionInfo)lvSlaves.SelectedItem).ProductRole?.Name != NOROLESELECTED)
             {
                 cntRunMenu.IsEnabled = true;
-                cntRunMenu.ToolTip = Resources.Btn_Run_ToolTip;
+                cntRunMenu.ToolTip = Properties.Resources.Btn_Run_ToolTip;
             }
             else
             {
                 cntRunMenu.IsEnabled = false;
-                cntRunMenu.ToolTip = Resources.Btn_Run_ToolTip_Disabled;
+                cntRunMenu.ToolTip = Properties.Resources.Btn_Run_ToolTip_Disabled;
             }
         }
 
@@ -437,7 +437,7 @@ namespace EVVOLOR
                 //Parece que estaba cargando dos veces los tests
                 listWorkMachineTests.Children.Clear();
 
-                txtWorkMachineName.Text = Resources.WorkMachineName + slaveInfo.ProductRole.Name;
+                txtWorkMachineName.Text = Properties.Resources.WorkMachineName + slaveInfo.ProductRole.Name;
 
                 if (string.IsNullOrEmpty(slaveInfo.ProductRole.Description))
                 {
@@ -481,7 +481,7 @@ namespace EVVOLOR
             else
             {
                 listWorkMachineTests.Children.Clear();
-                txtWorkMachineName.Text = Resources.NoSlaves;
+                txtWorkMachineName.Text = Properties.Resources.NoSlaves;
                 ttpWorkMachineHelp.Visibility = Visibility.Hidden;
 
                 btnLog.IsEnabled = false;
@@ -501,12 +501,12 @@ namespace EVVOLOR
                 && Context.Slaves.Any(rr => rr.ProductRole?.Name != NOROLESELECTED && !String.IsNullOrEmpty(rr.ProductRole?.Name)))
             {
                 btnRun.IsEnabled = true;
-                btnRun.ToolTip = Resources.Btn_Run_ToolTip;
+                btnRun.ToolTip = Properties.Resources.Btn_Run_ToolTip;
             }
             else
             {
                 btnRun.IsEnabled = false;
-                btnRun.ToolTip = Resources.Btn_Run_ToolTip_Disabled;
+                btnRun.ToolTip = Properties.Resources.Btn_Run_ToolTip_Disabled;
             }
         }
 
@@ -570,7 +570,7 @@ namespace EVVOLOR
             txblErrorMessage.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
                 txblErrorMessage.Visibility = Visibility.Visible;
-                txblErrorMessage.Text = Resources.Error_OnlyOnePortPermitted;
+                txblErrorMessage.Text = Properties.Resources.Error_OnlyOnePortPermitted;
                 txtPort.Style = this.FindResource("ErrorTextBoxStyle") as Style;
                 txtPort.Tag = "ErrorTextBoxStyle";
             }));
@@ -670,7 +670,7 @@ namespace EVVOLOR
                                                              SlaveIPv6 = slave.IPAddressV6,
                                                              MasterIP = slave.FromIPAddress,
                                                              MasterIPv6 = NetworkHelper.GetIPv6ByIPv4(slave.FromIPAddress),
-                                                             CustomParam = Resources.Ddl_ItemText_NoRoleSelected
+                                                             CustomParam = Properties.Resources.Ddl_ItemText_NoRoleSelected
                                                          });
 
                                     test.Status = TestStatusEnum.InProgress;
@@ -707,7 +707,7 @@ namespace EVVOLOR
                                                         new TestParamsResult("Error")
                                                         {
                                                             TestStatus = TestStatusEnum.Failed,
-                                                            Value = resultIsOk.MessageError ?? Resources.Error_Timeout
+                                                            Value = resultIsOk.MessageError ?? Properties.Resources.Error_Timeout
                                                         }
                                                     }
                                                 }, String.IsNullOrEmpty(resultIsOk.MessageError));
@@ -731,7 +731,7 @@ namespace EVVOLOR
                                                 new TestParamsResult("Error")
                                                 {
                                                     TestStatus = TestStatusEnum.Failed,
-                                                    Value = Resources.Error_Timeout
+                                                    Value = Properties.Resources.Error_Timeout
                                                 }
                                             }
                                         });
@@ -909,7 +909,7 @@ namespace EVVOLOR
                 if (File.Exists(file))
                     Process.Start(file);
                 else
-                    new ErrorMessageWindow(this, Resources.Error_FileNotFound, null, null, false).ShowDialog();
+                    new ErrorMessageWindow(this, Properties.Resources.Error_FileNotFound, null, null, false).ShowDialog();
             }
         }
 

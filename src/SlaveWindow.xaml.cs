@@ -46,7 +46,7 @@ namespace EVVOLOR
                 // running. Text that does not parse as an integer is ignored without any message.
                 if (port > ushort.MaxValue)
                 {
-                    new ErrorMessageWindow(this, "", string.Format(Resources.Error_MaxPort, ushort.MaxValue.ToString()), 350, false).ShowDialog();
+                    new ErrorMessageWindow(this, "", string.Format(Properties.Resources.Error_MaxPort, ushort.MaxValue.ToString()), 350, false).ShowDialog();
                     return;
                 }
                 // The old listeners are stopped and awaited before Context.Port changes, because
@@ -104,7 +104,7 @@ namespace EVVOLOR
             txblErrorMessage.Dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)delegate
              {
                  txblErrorMessage.Visibility = Visibility.Visible;
-                 txblErrorMessage.Text = Resources.Error_OnlyOnePortPermitted;
+                 txblErrorMessage.Text = Properties.Resources.Error_OnlyOnePortPermitted;
                  //修改端口为错误样式
                  txtPort.Style = FindResource("ErrorTextBoxStyle") as Style;
                  txtPort.Tag = "ErrorTextBoxStyle";

@@ -56,7 +56,7 @@ namespace EVVOLOR
             {
                 // Any failure lands here and shows the file-not-found message, including a null
                 // link, where StartsWith throws.
-                new ErrorMessageWindow(null, Resources.Error_FileNotFound).ShowDialog();
+                new ErrorMessageWindow(null, Properties.Resources.Error_FileNotFound).ShowDialog();
             }
         }
     }

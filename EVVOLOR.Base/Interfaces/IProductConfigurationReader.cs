@@ -1,0 +1,9 @@
+using EVVOLOR.Base.Tests;
+
+namespace EVVOLOR.Base.Interfaces
+{
+    public interface IProductConfigurationReader
+    {
+        ProductConfiguration Reader(string filename);
+    }
+}
