@@ -9,7 +9,7 @@ namespace EVVOLOR.Tests
 {
     public class ProductConfigurationTests
     {
-        internal static readonly string SamplePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleProduct.xml");
+        private static readonly string SamplePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleProduct.xml");
 
         private static ProductConfiguration Read(string xml)
         {
