@@ -153,6 +153,9 @@ namespace EVVOLOR
             // skipped.
             isRunningTest = false;
             TimeoutTest.Stop();
+            // Retry and a row's Run disable Loop; a stopped run enables it again as the end of a
+            // run does.
+            chbLoop.IsEnabled = true;
             loggin.End();
 
             // The next loop run starts from the first test.

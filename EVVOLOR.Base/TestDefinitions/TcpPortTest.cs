@@ -55,14 +55,17 @@ namespace EVVOLOR.Base.Tests
             }
             AddLog($"Connecting to {argument.MasterIP}:{port}");
             ChangeProgressPercent(50);
+            // The master's timer runs for Timeout from before the test is sent, so the wait ends
+            // well inside it and the result reaches the master first.
+            var wait = Timeout / 2;
             try
             {
                 using (var client = new TcpClient())
                 {
                     var connect = client.BeginConnect(argument.MasterIP, port, null, null);
-                    if (!connect.AsyncWaitHandle.WaitOne(Timeout))
+                    if (!connect.AsyncWaitHandle.WaitOne(wait))
                     {
-                        portResult.Value = $"No connection to {argument.MasterIP}:{port} within {Timeout} ms.";
+                        portResult.Value = $"No connection to {argument.MasterIP}:{port} within {wait} ms.";
                     }
                     else
                     {

@@ -56,6 +56,13 @@ namespace EVVOLOR.ViewModels
                 errorMessage = Resources.Error_HostnameDoesNotHaveIPv4Address;
                 return null;
             }
+            // The worker answers with a plain Ready, which the listener can read only while no row
+            // of that address holds a session key; the Ready then gives each of them the new key.
+            foreach (var slave in Context.Slaves.Where(s => s.IPAddress.ToString() == ip.ToString()))
+            {
+                slave.IsConnected = false;
+                slave.SessionKey = null;
+            }
             Context.Slaves.Add(new ConnectionInfo
             {
                 Hostname = NetworkHelper.GetHostName(ip) ?? hostnameOrIP.Trim(),

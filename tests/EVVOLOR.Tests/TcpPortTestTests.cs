@@ -1,8 +1,10 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
 using EVVOLOR.Base.Core;
 using EVVOLOR.Base.Tests;
 using Xunit;
@@ -58,6 +60,40 @@ namespace EVVOLOR.Tests
                     Assert.Equal(TestStatusEnum.Failed, result.TestStatus);
                     Assert.False(string.IsNullOrEmpty(result.ParamsResult[0].Value));
                 }
+            }
+        }
+
+        [Fact]
+        public void GivesUpWellInsideTheMastersTimeoutWhenTheConnectionIsDropped()
+        {
+            // A listener whose queue is full and never accepts drops new connections, as a
+            // firewall would.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start(1);
+            var fillers = new List<TcpClient>();
+            try
+            {
+                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                for (var i = 0; i < 8; i++)
+                {
+                    var filler = new TcpClient();
+                    filler.BeginConnect(IPAddress.Loopback, port, null, null);
+                    fillers.Add(filler);
+                }
+                Thread.Sleep(300);
+                using (var test = Create(port.ToString()))
+                {
+                    var watch = Stopwatch.StartNew();
+                    var result = test.DoSlave(Loopback);
+
+                    Assert.Equal(TestStatusEnum.Failed, result.TestStatus);
+                    Assert.True(watch.ElapsedMilliseconds < test.Timeout * 3 / 4, watch.ElapsedMilliseconds + " ms");
+                }
+            }
+            finally
+            {
+                fillers.ForEach(f => f.Close());
+                listener.Stop();
             }
         }
 
