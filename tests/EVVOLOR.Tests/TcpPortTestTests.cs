@@ -9,6 +9,9 @@ using EVVOLOR.Base.Core;
 using EVVOLOR.Base.Tests;
 using Xunit;
 
+// The port tests' loopback connects must not wait on the other test classes.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace EVVOLOR.Tests
 {
     public class TcpPortTestTests
