@@ -30,6 +30,7 @@ namespace EVVOLOR
 
         private readonly CommandsManager _commands;
         private Task _tcpListenerTask;
+        private CancellationTokenSource _listenerCancellation;
         /// <summary>
         /// Windows Forms timers raise Tick on the message loop of the thread that created them.
         /// Here they are always created on the UI thread.
@@ -190,8 +191,8 @@ namespace EVVOLOR
 
         private void BtnSearch_Click(object sender, RoutedEventArgs e)
         {
-            // Text that is not a number does nothing.
-            if (Int32.TryParse(txtPort.Text, out var port))
+            // Text that is not a number, or a negative one, does nothing.
+            if (Int32.TryParse(txtPort.Text, out var port) && port >= 0)
             {
                 if (port > 65535)
                 {
@@ -539,11 +540,13 @@ namespace EVVOLOR
         {
             base.StopListening();
 
-            // A Task can only be disposed after it completes, so a running listener task is
-            // awaited first.
-            if (_tcpListenerTask?.Status == TaskStatus.Running)
+            // A Task can only be disposed after it completes, so a listener task still queued is
+            // cancelled, which keeps it from listening after Stop, and one that started is awaited
+            // first. WaitAny returns for a cancelled task too.
+            _listenerCancellation?.Cancel();
+            if (_tcpListenerTask?.IsCompleted == false)
             {
-                _tcpListenerTask?.Wait();
+                Task.WaitAny(_tcpListenerTask);
             }
 
             _tcpListenerTask?.Dispose();
@@ -561,10 +564,11 @@ namespace EVVOLOR
             txtPort.Tag = "DefaultTextBoxStyle";
 
             // The listener runs on its own task so the window's thread does not wait on it.
+            _listenerCancellation = new CancellationTokenSource();
             _tcpListenerTask = Task.Factory.StartNew(() =>
             {
                 tcpProtocol.Start(Context, _commands);
-            });
+            }, _listenerCancellation.Token);
         }
 
         protected override void PortAddressAlreadyInUse()
@@ -944,10 +948,16 @@ namespace EVVOLOR
 
         private void Dispose(bool disposing)
         {
-            // Only the commands manager is released here.
+            // The commands manager and the timers are released here, so no Tick reaches a closed
+            // window.
             if (disposing && _commands != null)
             {
                 _commands.Dispose();
+            }
+            if (disposing)
+            {
+                TimeoutTest?.Dispose();
+                TimeoutSearch?.Dispose();
             }
         }
         #endregion

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -23,6 +24,7 @@ namespace EVVOLOR
         private readonly CommandsManager _commands;//命令管理集合
         private Task _udpListenerTask;
         private Task _tcpListenerTask;
+        private CancellationTokenSource _listenerCancellation;
         #endregion
 
         #region 构造
@@ -40,10 +42,11 @@ namespace EVVOLOR
         private void BtnApplyPort_Click(object sender, RoutedEventArgs e)
         {
             int port;
-            if (int.TryParse(txtPort.Text, out port))
+            if (int.TryParse(txtPort.Text, out port) && port >= 0)
             {
                 // Ports above 65535 are rejected with a dialog and the current listeners keep
-                // running. Text that does not parse as an integer is ignored without any message.
+                // running. Text that does not parse as an integer, or a negative one, is ignored
+                // without any message.
                 if (port > ushort.MaxValue)
                 {
                     new ErrorMessageWindow(this, "", string.Format(Properties.Resources.Error_MaxPort, ushort.MaxValue.ToString()), 350, false).ShowDialog();
@@ -74,25 +77,29 @@ namespace EVVOLOR
 
             // UDP and TCP listeners each run on their own task so that the constructor and the UI
             // thread are not blocked.
+            _listenerCancellation = new CancellationTokenSource();
             _udpListenerTask = Task.Factory.StartNew(() =>
             {
                 udpProtocol.Start(_commands, Context.Port);
-            });
+            }, _listenerCancellation.Token);
 
-            _tcpListenerTask = Task.Factory.StartNew(() => { tcpProtocol.Start(Context, _commands); });
+            _tcpListenerTask = Task.Factory.StartNew(() => { tcpProtocol.Start(Context, _commands); }, _listenerCancellation.Token);
         }
 
         protected override void StopListening()
         {
             base.StopListening();
-            // A task is waited on only while it is still running, and then disposed. A task that
-            // was never started is null and skipped by the null-conditional calls.
-            if (_udpListenerTask?.Status == TaskStatus.Running)
-                _udpListenerTask?.Wait();
+            // A task still queued is cancelled, so it never starts a listener after Stop. One that
+            // started is waited on until it ends, and then disposed. WaitAny returns for a
+            // cancelled task too. A task that was never created is null and skipped by the
+            // null-conditional calls.
+            _listenerCancellation?.Cancel();
+            if (_udpListenerTask?.IsCompleted == false)
+                Task.WaitAny(_udpListenerTask);
             _udpListenerTask?.Dispose();
 
-            if (_tcpListenerTask?.Status == TaskStatus.Running)
-                _tcpListenerTask?.Wait();
+            if (_tcpListenerTask?.IsCompleted == false)
+                Task.WaitAny(_tcpListenerTask);
 
             _tcpListenerTask?.Dispose();
         }

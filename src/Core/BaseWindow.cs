@@ -67,9 +67,9 @@ namespace EVVOLOR.Core
             if (openFileDialog.ShowDialog() == true)
             {
                 var path = openFileDialog.FileName;
-                // The extension check is case-sensitive, so "config.XML" is rejected here even
-                // though the dialog filter shows it.
-                if (Path.GetExtension(path) != ".xml")
+                // The extension check ignores case, as the dialog filter does, so "config.XML" is
+                // read too.
+                if (!string.Equals(Path.GetExtension(path), ".xml", StringComparison.OrdinalIgnoreCase))
                 {
                     new ErrorMessageWindow(this, Properties.Resources.Error_WrongConfigurationFileFormat, null, 300, false).ShowDialog();
                     return;
@@ -162,9 +162,9 @@ namespace EVVOLOR.Core
 
         protected void TxtPortPreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
         {
-            // Convert.ToChar throws on a string that is not exactly one character, for example
-            // pasted text of several characters.
-            if (Char.IsNumber(Convert.ToChar(e?.Text)))
+            // The text can hold several characters at once, for example from an input method, so
+            // each of them must be a digit.
+            if (e?.Text.All(Char.IsNumber) == true)
             {
                 e.Handled = false;
             }

@@ -65,7 +65,7 @@ namespace EVVOLOR.Core
         /// </summary>
         private EVVOLORContext ParseConfig(string path)
         {
-            if (Path.GetExtension(path) != ".xml")
+            if (!string.Equals(Path.GetExtension(path), ".xml", StringComparison.OrdinalIgnoreCase))
             {
                 loggin.WriteCommonText(Resources.Error_WrongConfigurationFileFormat);
                 return null;
@@ -173,10 +173,17 @@ namespace EVVOLOR.Core
                     cmd.DoMaster(context, ttd);
                     result = cmd.DoSlave(ttd);
                     test.Status = result?.TestStatus == TestStatusEnum.Successfull ? TestStatusEnum.Successfull : TestStatusEnum.Failed;
-                    // Dispose is skipped when DoMaster or DoSlave throws.
-                    cmd.Dispose();
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    // The cause goes to the log before the entry that closes the test as failed.
+                    test.Status = TestStatusEnum.Failed;
+                    loggin.AddMessage(cmd, slave, ex.Message);
+                }
+                finally
+                {
+                    cmd?.Dispose();
+                }
                 loggin.EndTest(result ?? new TestResult { TestStatus = TestStatusEnum.Failed }, test.Name, slave);
             }
             loggin.End();

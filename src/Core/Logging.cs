@@ -85,6 +85,11 @@ namespace EVVOLOR.Core
             LoggingSlave ls;
             if (!Logs.TryGetValue(path, out ls))
             {
+                // Throws if the slave has no role, and the callers catch it. It is read before the
+                // file is opened or counted, so no writer is left open and the next write starts
+                // the header again. StartTest does not filter out slaves without a role, while
+                // EndTest does.
+                var roleName = slave.ProductRole.Name;
                 ls = new LoggingSlave
                 {
                     LogSessionStart = DateTime.Now
@@ -102,11 +107,9 @@ namespace EVVOLOR.Core
                     sw.WriteLine(indentationSession, Encoding.UTF8);
                 }
                 sw.WriteLine($"==== {DateTime.Now} - COMMANDS RUNNING ====", Encoding.UTF8);
-                sw.WriteLine("[Product]\t" + productName, Encoding.UTF8);
-                // Throws if the slave has no role, and the callers catch it. StartTest does not
-                // filter out slaves without a role, while EndTest does.
-                sw.WriteLine("[Role]\t\t" + slave.ProductRole.Name, Encoding.UTF8);
-                sw.WriteLine("[Host name]\t" + slave.Hostname, Encoding.UTF8);
+                sw.WriteLine("[Product]\t" + productName);
+                sw.WriteLine("[Role]\t\t" + roleName);
+                sw.WriteLine("[Host name]\t" + slave.Hostname);
                 sw.WriteLine($"[IP]\t\t{slave.IPAddress}", Encoding.UTF8);
             }
             else
@@ -131,7 +134,7 @@ namespace EVVOLOR.Core
                     using (StreamWriter newTask = InitFile(slave, productName))
                     {
                         newTask.WriteLine("", Encoding.UTF8);
-                        newTask.Write($"[end]\t\t{testName}\t\t{DateTime.Now}\t\t{result?.TestStatus}", Encoding.UTF8);
+                        newTask.Write($"[end]\t\t{testName}\t\t{DateTime.Now}\t\t{result?.TestStatus}");
                         // If result is null, this throws inside the try and the entry is left
                         // unfinished.
                         foreach (var p in result.ParamsResult)
@@ -192,7 +195,7 @@ namespace EVVOLOR.Core
                     using (StreamWriter newTask = InitFile(slave, productName))
                     {
                         newTask.WriteLine(indentationTest, Encoding.UTF8);
-                        newTask.Write($"[message]\t{test.TestType}\t\t{DateTime.Now}\t\t{message}  \t", Encoding.UTF8);
+                        newTask.Write($"[message]\t{test.TestType}\t\t{DateTime.Now}\t\t{message}  \t");
                     }
                 }
                 catch
@@ -225,7 +228,7 @@ namespace EVVOLOR.Core
                         sw.WriteLine(indentationSession, Encoding.UTF8);
                     }
                     sw.Write($"{DateTime.Now}\t\t", Encoding.UTF8);
-                    sw.WriteLine(message, Encoding.UTF8);
+                    sw.WriteLine(message);
                 }
                 finally
                 {

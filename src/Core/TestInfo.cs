@@ -34,7 +34,7 @@ namespace EVVOLOR.Core
 
         private string _description;
 
-        public string Description { get { return _description; } set { _description = value; OnPropertyChanged("Description"); } }
+        public string Description { get { return _description; } set { _description = value; OnPropertyChanged("Description"); OnPropertyChanged("ShowDescription"); } }
 
         private int _progressPercent;
 
@@ -110,8 +110,8 @@ namespace EVVOLOR.Core
         }
 
         /// <summary>
-        /// Computed on read with no change notification. Setting Description raises only
-        /// "Description", so the UI does not refresh this property.
+        /// Computed on read. Setting Description raises "ShowDescription" too, so the UI refreshes
+        /// this property.
         /// </summary>
         public Visibility ShowDescription
         {

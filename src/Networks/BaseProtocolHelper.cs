@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading;
 using EVVOLOR.Base.Core;
 using EVVOLOR.Networks.Commands;
@@ -80,7 +83,7 @@ namespace EVVOLOR.Networks
             {
                 using (var memStream = new MemoryStream())
                 {
-                    var binForm = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                    var binForm = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter { Binder = new CommandBinder() };
                     memStream.Write(arrBytes, 0, arrBytes?.Length ?? 0);
                     memStream.Seek(0, SeekOrigin.Begin);
                     var networkProtocol = (NetworkCommand)binForm.Deserialize(memStream);
@@ -103,5 +106,48 @@ namespace EVVOLOR.Networks
                 return null;
             }
         }       
+
+        /// <summary>
+        /// Any host may send a message, so the formatter builds only the types that commands carry:
+        /// the program's own and the few framework types among their fields. Any other type ends
+        /// the read.
+        /// </summary>
+        private sealed class CommandBinder : SerializationBinder
+        {
+            private static readonly Assembly[] Assemblies =
+            {
+                typeof(NetworkCommand).Assembly, typeof(SymmetricKey).Assembly, typeof(object).Assembly, typeof(IPAddress).Assembly
+            };
+
+            private static readonly Type[] Generics =
+            {
+                typeof(List<>), typeof(Dictionary<,>), typeof(KeyValuePair<,>), EqualityComparer<string>.Default.GetType().GetGenericTypeDefinition()
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var name = new AssemblyName(assemblyName).Name;
+                var type = Assemblies.FirstOrDefault(a => a.GetName().Name == name)?.GetType(typeName);
+                if (type == null || !IsAllowed(type))
+                {
+                    throw new SerializationException("A command does not carry the type " + typeName + ", " + assemblyName);
+                }
+                return type;
+            }
+
+            private static bool IsAllowed(Type type)
+            {
+                if (type.IsArray)
+                {
+                    return IsAllowed(type.GetElementType());
+                }
+                if (type.IsGenericType)
+                {
+                    return Generics.Contains(type.GetGenericTypeDefinition()) && type.GetGenericArguments().All(IsAllowed);
+                }
+                return type.Assembly == Assemblies[0] || type.Assembly == Assemblies[1] || type.IsPrimitive || type.IsEnum
+                    || type == typeof(string) || type == typeof(Guid) || type == typeof(IPAddress);
+            }
+        }
     }
 }

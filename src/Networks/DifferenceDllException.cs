@@ -9,7 +9,7 @@ namespace EVVOLOR.Networks
 		private SerializationException BaseException { get; set; }
 
 		public DifferenceDllException(SerializationException exception)
-			: base()
+			: base(exception?.Message, exception)
 		{
 			BaseException = exception;
 		}

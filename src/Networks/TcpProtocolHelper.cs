@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -20,7 +21,7 @@ namespace EVVOLOR.Networks
         public SendProtocolResult Send(NetworkCommand networkCommand, int port, bool notWaitResult = false, IPAddress from = null, SymmetricKey sessionKey = null)
         {
             var result = new SendProtocolResult();
-            var client = new TcpClient();
+            TcpClient client = null;
             try
             {
                 var timeoutSeconds = notWaitResult == true ? 2 : 20; // seg
@@ -28,11 +29,7 @@ namespace EVVOLOR.Networks
                 byte[] response = new byte[1] { 0 };
                 do
                 {
-                    client = new TcpClient();
-                    if (from != null)
-                    {
-                        client = new TcpClient(new IPEndPoint(from, port));
-                    }
+                    client = from != null ? new TcpClient(new IPEndPoint(from, port)) : new TcpClient();
                     response = new byte[1] { 0 };
 
                     var asynResult = client.BeginConnect(networkCommand?.DestinationIP, port, null, null);
@@ -49,6 +46,8 @@ namespace EVVOLOR.Networks
                     var bytesFrame = ToByteArray(sessionKey, networkCommand);
                     var stream = client.GetStream();
                     stream.Write(bytesFrame, 0, bytesFrame.Length);
+                    // The frame has no length, so the listener reads it up to this end of sending.
+                    client.Client.Shutdown(SocketShutdown.Send);
                     stream.Read(response, 0, response.Length);
                     stream.Close();
                     client.Close();
@@ -72,10 +71,7 @@ namespace EVVOLOR.Networks
 			}
             finally
             {
-                if (client.Connected)
-                {
-                    client?.Close();
-                }
+                client?.Close();
             }
             return result;
         }
@@ -88,6 +84,7 @@ namespace EVVOLOR.Networks
             }
             CancellationToken = new CancellationTokenSource();
             var cancellationToken = CancellationToken.Token;
+            TcpClient client = null;
             try
             {
                 _listener = new TcpListener(System.Net.IPAddress.Any, context.Port);
@@ -99,11 +96,12 @@ namespace EVVOLOR.Networks
                         return;
 					}
                         
-                    var client = _listener.AcceptTcpClient();
+                    client = _listener.AcceptTcpClient();
                     var stream = client.GetStream();
 
-                    var message = new byte[client.ReceiveBufferSize];
-                    stream.Read(message, 0, message.Length);
+                    var received = new MemoryStream();
+                    stream.CopyTo(received);
+                    var message = received.ToArray();
 
                     string sourceIP = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString();
                     NetworkCommand resultCommand = null;
@@ -139,6 +137,7 @@ namespace EVVOLOR.Networks
 			}
             finally
             {
+                client?.Close();
                 _listener?.Stop();
             }
         }

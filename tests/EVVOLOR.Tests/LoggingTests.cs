@@ -50,6 +50,32 @@ namespace EVVOLOR.Tests
         }
 
         [Fact]
+        public void TextWithBracesIsWrittenAsItIs()
+        {
+            var logging = new Logging();
+            var slave = Slave("{Role} " + Guid.NewGuid());
+            var path = logging.GetFileLog(slave);
+            var error = "{error} " + Guid.NewGuid();
+            try
+            {
+                logging.Start("{Sample} product");
+                logging.AddMessage(new TcpPortTest(), slave, "{0} connecting");
+                logging.End();
+                new Logging().WriteCommonText(error);
+
+                var text = File.ReadAllText(path);
+                Assert.Contains("[Product]\t{Sample} product", text);
+                Assert.Contains("[Role]\t\t" + slave.ProductRole.Name, text);
+                Assert.Contains("{0} connecting", text);
+                Assert.Contains(error, File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + @"logs\" + "error.txt"));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void EndTestSkipsAWorkerWithThePlaceholderRole()
         {
             var logging = new Logging();

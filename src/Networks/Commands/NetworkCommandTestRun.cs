@@ -162,9 +162,10 @@ namespace EVVOLOR.Networks.Commands
           SlaveIPv6 = NetworkHelper.GetIPv6ByIPv4(IPAddress.Parse(DestinationIP))
         }) ?? result;
       }
-      catch
+      catch (Exception ex)
       {
-        // ignored
+        // The cause goes back to the master with the failed result, which logs it.
+        result.ParamsResult.Add(new TestParamsResult("Error") { TestStatus = TestStatusEnum.Failed, Value = ex.Message });
       }
 
       #endregion
