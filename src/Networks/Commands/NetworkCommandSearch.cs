@@ -16,7 +16,7 @@ namespace EVVOLOR.Networks.Commands
     public NetworkCommandSearch(string publicKey, string destinationIP, System.Net.IPAddress ipV6) : base(
       NetworkCommandEnum.Search, destinationIP)
     {
-      SetSymmetricKey(publicKey);
+      SetPublicKey(publicKey);
 
       _IPv6 = ipV6 ==null? null : ipV6.ToString();
     }
@@ -26,7 +26,7 @@ namespace EVVOLOR.Networks.Commands
     {
     }
 
-    private void SetSymmetricKey(string publicKey)
+    private void SetPublicKey(string publicKey)
     {
       _publicKey = publicKey;
     }
