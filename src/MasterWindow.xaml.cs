@@ -194,9 +194,9 @@ namespace EVVOLOR
             // Text that is not a number, or a negative one, does nothing.
             if (Int32.TryParse(txtPort.Text, out var port) && port >= 0)
             {
-                if (port > 65535)
+                if (port > ushort.MaxValue)
                 {
-                    new ErrorMessageWindow(this, "", String.Format(Properties.Resources.Error_MaxPort, 65535.ToString()), 350, false).ShowDialog();
+                    new ErrorMessageWindow(this, "", String.Format(Properties.Resources.Error_MaxPort, ushort.MaxValue.ToString()), 350, false).ShowDialog();
                     return;
                 }
 

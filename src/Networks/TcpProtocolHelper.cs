@@ -39,7 +39,7 @@ namespace EVVOLOR.Networks
                         {
                             return new SendProtocolResult();
                         }
-                        throw new SocketException(10060);
+                        throw new SocketException((int)SocketError.TimedOut);
                     }
                     client.EndConnect(asynResult);
 
@@ -53,9 +53,9 @@ namespace EVVOLOR.Networks
                     client.Close();
 
                     repetitions--;
-                } while (repetitions > 0 && (response == null || response[0] == (int)0));
+                } while (repetitions > 0 && (response == null || response[0] == 0));
 
-                if (response != null && response[0] == (int)2) // estandés que no tengo la dll necesaria
+                if (response != null && response[0] == 2) // estandés que no tengo la dll necesaria
                 {
                     result.IsSuccess = false;
                     result.MessageError = Resources.Error_DllNotFound;
