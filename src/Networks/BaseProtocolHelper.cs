@@ -86,8 +86,7 @@ namespace EVVOLOR.Networks
                     var binForm = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter { Binder = new CommandBinder() };
                     memStream.Write(arrBytes, 0, arrBytes?.Length ?? 0);
                     memStream.Seek(0, SeekOrigin.Begin);
-                    var networkProtocol = (NetworkCommand)binForm.Deserialize(memStream);
-                    return networkProtocol;
+                    return (NetworkCommand)binForm.Deserialize(memStream);
                 }
             }
             catch (System.Runtime.Serialization.SerializationException serializationError)

@@ -10,8 +10,6 @@ namespace EVVOLOR.Networks
   {
     public static IPAddress[] GetLocalIp(AddressFamily addressFamily = AddressFamily.InterNetwork)
     {
-      var adapters = NetworkInterface.GetAllNetworkInterfaces();
-
       var ipHostInfo = Dns.GetHostEntry(Dns.GetHostName());
 
       if (ipHostInfo?.AddressList == null) return null;
@@ -22,8 +20,6 @@ namespace EVVOLOR.Networks
     public static Dictionary<string, IPAddress> GetIPv6IPv4()
     {
       var ipv6ipv4 = new Dictionary<string, IPAddress>();
-
-      var ips = new List<UnicastIPAddressInformation>();
 
       foreach (var adapter in NetworkInterface.GetAllNetworkInterfaces())
       {

@@ -16,7 +16,7 @@ namespace EVVOLOR.Networks.Commands
     {
       if (_window is MasterWindow w)
       {
-        ConnectionInfo slave = w.Context.Slaves.FirstOrDefault(x => x.IPAddress.ToString() == SourceIP.ToString());
+        ConnectionInfo slave = w.Context.Slaves.FirstOrDefault(x => x.IPAddress.ToString() == SourceIP);
 
         if (slave != null)
         {

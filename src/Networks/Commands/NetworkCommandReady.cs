@@ -40,9 +40,9 @@ namespace EVVOLOR.Networks.Commands
       {
         IPAddress ipV6 = null;
 
-        IPv6Slave?.TryGetValue(SourceIP.ToString(), out ipV6);
+        IPv6Slave?.TryGetValue(SourceIP, out ipV6);
 
-        var connectionInfos = w.Context.Slaves.Where(f => f.IPAddress.ToString() == SourceIP.ToString()).ToList();
+        var connectionInfos = w.Context.Slaves.Where(f => f.IPAddress.ToString() == SourceIP).ToList();
 
         if (connectionInfos.Any())
         {
