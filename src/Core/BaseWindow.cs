@@ -55,8 +55,8 @@ namespace EVVOLOR.Core
 
         protected void BtnSwitchProductClick(object sender, RoutedEventArgs e)
         {
-            var bb = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
-            var base_dir = Path.GetDirectoryName(Uri.UnescapeDataString(bb.Path));
+            var codeBase = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
+            var base_dir = Path.GetDirectoryName(Uri.UnescapeDataString(codeBase.Path));
             var openFileDialog = new OpenFileDialog
             {
                 // Set filter for file extension and default file extension 

@@ -162,7 +162,7 @@ namespace EVVOLOR.Core
                 {
                     // Master and slave are both loopback, so each command tests the local machine
                     // against itself.
-                    var ttd = new TestArgument
+                    var argument = new TestArgument
                     {
                         SlaveIP = IPAddress.Parse("127.0.0.1"),
                         MasterIP = IPAddress.Parse("127.0.0.1"),
@@ -170,8 +170,8 @@ namespace EVVOLOR.Core
                         SlaveIPv6 = NetworkHelper.GetIPv6ByIPv4(IPAddress.Parse("127.0.0.1")),
                         CustomParam = Resources.Ddl_ItemText_NoRoleSelected
                     };
-                    cmd.DoMaster(context, ttd);
-                    result = cmd.DoSlave(ttd);
+                    cmd.DoMaster(context, argument);
+                    result = cmd.DoSlave(argument);
                     test.Status = result?.TestStatus == TestStatusEnum.Successfull ? TestStatusEnum.Successfull : TestStatusEnum.Failed;
                 }
                 catch (Exception ex)
