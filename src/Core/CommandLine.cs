@@ -153,8 +153,8 @@ namespace EVVOLOR.Core
             loggin.Start(context.ProductName + " " + context.ProductVersion);
             foreach (var test in testResults)
             {
-                // Throws if the role lacks the command ID, or if FindTest returns null. That
-                // exception happens outside the try block and ends the whole run.
+                // FindTest gives null if the role lacks the command ID or Execute names no test.
+                // The test then fails inside the try block, and the run goes on.
                 var cmd = BaseTestHelper.FindTest(role.Commands.Where(r => r.ProductCommandID == test.ProductCommandID).FirstOrDefault());
                 loggin.StartTest(cmd, slave);
                 TestResult result = null;
